@@ -171,6 +171,8 @@ namespace ImportPropals
                 CloseBaseCpta(baseCpta);
                 CloseBaseCial(gc);
                 Log("SUCCESS", "Sage databases closed successfully");
+                MemoryHelper.ForceGarbageCollection();
+                MemoryHelper.LogMemoryUsage();
             }
             else
             {
