@@ -24,7 +24,7 @@ namespace Objets100cLib
     /// A company's data, as saved in its file: references to other objects are kept by their
     /// number or name.
     /// </summary>
-    public class CompanyData
+    internal class CompanyData
     {
         public List<IBOCollaborateur> Collaborateurs { get; set; } = new List<IBOCollaborateur>();
         public List<IBOCompteG3> ComptesG { get; set; } = new List<IBOCompteG3>();

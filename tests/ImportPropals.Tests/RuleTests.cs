@@ -90,21 +90,29 @@ namespace ImportPropals.Tests
             Assert.Equal("ACE", Program.GetInitials("ab-cd  ef"));
         }
 
+        // Inserts an estimate of the sample client with these rows as ProcessXmlFiles does, and
+        // returns what was logged.
+        private static string InsertEstimate(TestCompany company, string rows)
+        {
+            dynamic estimate = Parse(company, "<thirdident>BIJOULEF</thirdident><ownerFullName>Claire Martin</ownerFullName><rows>" + rows + "</rows>")[0];
+            var (baseCpta, gc) = company.Open();
+            string log = TestCompany.Console(() => Program.InsertEstimateIntoSage(gc, estimate, Program.CheckOrCreateClient(baseCpta, "BIJOULEF", "", null, new AppConfig())));
+            baseCpta.Close();
+            return log;
+        }
+
         [Fact]
         public void EstimateGetsALineForEachKnownArticleRow()
         {
             var company = new TestCompany();
-            dynamic estimate = Parse(company, "<thirdident>BIJOULEF</thirdident><ownerFullName>Claire Martin</ownerFullName><rows>" +
+
+            string log = InsertEstimate(company,
                 "<row><type>item</type><name>CERT-DIAM</name><notes><![CDATA[<p>Certificat <b>1.02 ct</b></p>]]></notes><qt>2.000</qt><unitAmount>125.50</unitAmount><discountPercent>10</discountPercent></row>" +
                 "<row><type>item</type><name>INCONNU</name><qt>1</qt><unitAmount>5</unitAmount></row>" +
-                "<row><type>comment</type><name>Livraison</name></row></rows>")[0];
-            var (baseCpta, gc) = company.Open();
-
-            string log = TestCompany.Console(() => Program.InsertEstimateIntoSage(gc, estimate, Program.CheckOrCreateClient(baseCpta, "BIJOULEF", "", null, new AppConfig())));
+                "<row><type>comment</type><name>Livraison</name></row>");
 
             Assert.Contains("[WARNING]  Article not found in Sage for row: INCONNU", log);
             Assert.Contains("created successfully with 1 product(s)", log);
-            baseCpta.Close();
             JToken line = company.ReadCompany()["Devis"].Single()["Lignes"].Single();
             Assert.Equal("CERT-DIAM", (string)line["AR_Ref"]);
             Assert.Equal(2.0, (double)line["DL_Qte"]);
@@ -116,12 +124,7 @@ namespace ImportPropals.Tests
         [Fact]
         public void RowWithAnUnreadableQuantityIsLoggedAndLeftOut()
         {
-            var company = new TestCompany();
-            dynamic estimate = Parse(company, "<thirdident>BIJOULEF</thirdident><rows>" +
-                "<row><type>item</type><name>CERT-DIAM</name><qt>deux</qt><unitAmount>125.50</unitAmount></row></rows>")[0];
-            var (baseCpta, gc) = company.Open();
-
-            string log = TestCompany.Console(() => Program.InsertEstimateIntoSage(gc, estimate, Program.CheckOrCreateClient(baseCpta, "BIJOULEF", "", null, new AppConfig())));
+            string log = InsertEstimate(new TestCompany(), "<row><type>item</type><name>CERT-DIAM</name><qt>deux</qt><unitAmount>125.50</unitAmount></row>");
 
             Assert.Contains("[ERROR]    Error adding product CERT-DIAM", log);
             Assert.Contains("created successfully with 0 product(s)", log);
