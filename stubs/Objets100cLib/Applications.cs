@@ -31,6 +31,8 @@ namespace Objets100cLib
         public List<IBOArticle3> Articles { get; set; } = new List<IBOArticle3>();
         public List<IBOClient3> Clients { get; set; } = new List<IBOClient3>();
         public List<IBODocumentVente3> Devis { get; set; } = new List<IBODocumentVente3>();
+
+        internal IBOCollaborateur FindCollaborateur(string key) => Collaborateurs.Find(c => c.Key == key);
     }
 
     public abstract class BSApplication100c

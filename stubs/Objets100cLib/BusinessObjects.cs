@@ -58,7 +58,7 @@ namespace Objets100cLib
         [JsonIgnore]
         public IBOCollaborateur Representant
         {
-            get => Company.Collaborateurs.Find(c => c.Key == RepresentantNom);
+            get => Company.FindCollaborateur(RepresentantNom);
             set => RepresentantNom = value?.Key;
         }
 
@@ -89,7 +89,7 @@ namespace Objets100cLib
         [JsonIgnore]
         public IBOCollaborateur Collaborateur
         {
-            get => Company.Collaborateurs.Find(c => c.Key == CollaborateurNom);
+            get => Company.FindCollaborateur(CollaborateurNom);
             set => CollaborateurNom = value?.Key;
         }
 
