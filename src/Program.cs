@@ -357,7 +357,7 @@ namespace ImportPropals
                     Log("INFO", $"Processing estimate ID: {estimate.id}");
 
                     // Get the commercial name from the estimate
-                    string commercialName = estimate.contactName ?? estimate.ownerFullName ?? "";
+                    string commercialName = !string.IsNullOrWhiteSpace((string)estimate.contactName) ? estimate.contactName : estimate.ownerFullName ?? "";
                     Log("INFO", $"Searching collaborator for: {commercialName}");
 
                     // Find the matching collaborator in Sage
@@ -547,11 +547,10 @@ namespace ImportPropals
 
                 // Set the client number and name
                 newClient.CT_Num = refClientSage;
-                // CT_Intitule receives the code, the same value as CT_Num.
-                newClient.CT_Intitule = refClientSage;
+                newClient.CT_Intitule = clientName;
                 newClient.CT_Siret = thirdSiret;
                 Log("INFO", $"Client - CT_Num : {refClientSage}");
-                Log("INFO", $"Client - CT_Intitule : {refClientSage}");
+                Log("INFO", $"Client - CT_Intitule : {clientName}");
                 Log("INFO", $"Client - CT_Siret : {thirdSiret}");
                 if (compteGenerique != null)
                 {
@@ -595,12 +594,12 @@ namespace ImportPropals
                 try
                 {
                     // Writing may fail because of the chosen collective account. In that case the
-                    // write is retried once with CompteGPrinc cleared. Any other failure returns
-                    // null, and the caller then marks the estimate as failed.
+                    // write is retried once with CompteGPrinc cleared. Any other failure is logged
+                    // and returns null, and the caller then marks the estimate as failed.
                     newClient.Write();
                     return newClient;
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
                     // Backup strategy in case of errors during writing
                     if (compteGenerique != null)
@@ -611,18 +610,21 @@ namespace ImportPropals
                             newClient.Write();
                             return newClient;
                         }
-                        catch
+                        catch (Exception retryEx)
                         {
+                            Log("ERROR", $"Error writing client {refClientSage}: {retryEx.Message}");
                             return null;
                         }
                     }
                     
+                    Log("ERROR", $"Error writing client {refClientSage}: {ex.Message}");
                     return null;
                 }
             }
-            catch
+            catch (Exception ex)
             {
                 // Generic error handling
+                Log("ERROR", $"Error creating client {refClientSage}: {ex.Message}");
             }
             
             return null;

@@ -38,6 +38,7 @@ namespace ImportPropals.Tests
             Assert.Contains("New client created: NEWCLI", output);
             JObject data = company.ReadCompany();
             JToken client = data["Clients"].Single(c => (string)c["CT_Num"] == "NEWCLI");
+            Assert.Equal("Nouveau client", (string)client["CT_Intitule"]);
             Assert.Equal("52345678900021", (string)client["CT_Siret"]);
             Assert.Equal("411000", (string)client["CG_NumPrinc"]);
             Assert.Equal("LEROY Sophie", (string)client["RepresentantNom"]);
