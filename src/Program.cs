@@ -208,7 +208,7 @@ namespace ImportPropals
             return name.Trim().ToLowerInvariant();
         }
 
-        public static IBOCollaborateur FindCollaboratorByLastName(BSCPTAApplication100c baseCpta, string fullName)
+        public static IBOCollaborateur FindCollaboratorByName(BSCPTAApplication100c baseCpta, string fullName)
         {
             if (baseCpta.FactoryCollaborateur == null || string.IsNullOrWhiteSpace(fullName))
                 return null;
@@ -220,22 +220,19 @@ namespace ImportPropals
             // Prenom alone. With Nom "Xy" and Prenom "Ab", the inputs "ab xy", "XY AB", "xy" and
             // "Ab" all match. Spaces inside the input are not collapsed, so "ab  xy" with two
             // spaces matches none of them.
-            IBOCollaborateur collaborateur = baseCpta.FactoryCollaborateur.List
-                .Cast<object>()
-                .Select(c => (IBOCollaborateur)c)
+            return baseCpta.FactoryCollaborateur.List
+                .Cast<IBOCollaborateur>()
                 .FirstOrDefault(c =>
                 {
-                    string normalizedFirst = NormalizeName(c.Nom);
-                    string normalizedLast = NormalizeName(c.Prenom);
-                    string normalizedFirstLast = normalizedFirst + " " + normalizedLast;
+                    string normalizedLast = NormalizeName(c.Nom);
+                    string normalizedFirst = NormalizeName(c.Prenom);
                     string normalizedLastFirst = normalizedLast + " " + normalizedFirst;
-                    return normalizedInput == normalizedFirstLast ||
-                           normalizedInput == normalizedLastFirst ||
-                           normalizedInput == normalizedFirst ||
-                           normalizedInput == normalizedLast;
+                    string normalizedFirstLast = normalizedFirst + " " + normalizedLast;
+                    return normalizedInput == normalizedLastFirst ||
+                           normalizedInput == normalizedFirstLast ||
+                           normalizedInput == normalizedLast ||
+                           normalizedInput == normalizedFirst;
                 });
-
-            return collaborateur;
         }
 
         public static string ExtractLastName(string fullName)
@@ -361,7 +358,7 @@ namespace ImportPropals
                     Log("INFO", $"Searching collaborator for: {commercialName}");
 
                     // Find the matching collaborator in Sage
-                    var collaborator = FindCollaboratorByLastName(baseCpta, commercialName);
+                    var collaborator = FindCollaboratorByName(baseCpta, commercialName);
 
                     if (collaborator != null)
                     {

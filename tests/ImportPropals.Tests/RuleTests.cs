@@ -35,9 +35,9 @@ namespace ImportPropals.Tests
             var (baseCpta, _) = new TestCompany().Open();
 
             foreach (string name in new[] { "martin claire", " CLAIRE Martin ", "Martin", "claire" })
-                Assert.Equal("MARTIN", Program.FindCollaboratorByLastName(baseCpta, name).Nom);
-            Assert.Null(Program.FindCollaboratorByLastName(baseCpta, "claire  martin"));
-            Assert.Null(Program.FindCollaboratorByLastName(baseCpta, "Claire Durand"));
+                Assert.Equal("MARTIN", Program.FindCollaboratorByName(baseCpta, name).Nom);
+            Assert.Null(Program.FindCollaboratorByName(baseCpta, "claire  martin"));
+            Assert.Null(Program.FindCollaboratorByName(baseCpta, "Claire Durand"));
         }
 
         private static string CollectiveAccount(string compteCollectif, params string[] accounts)
