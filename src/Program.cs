@@ -557,13 +557,13 @@ namespace ImportPropals
                 // Set the address from XML if available
                 if (address != null)
                 {
-                    string adresse1 = address.part1?.ToString() ?? "";
-                    string adresse2 = address.part2?.ToString() ?? "";
+                    string adresse1 = address.part1 ?? "";
+                    string adresse2 = address.part2 ?? "";
                     // When the first line is empty, shift the following lines up
                     if (string.IsNullOrEmpty(adresse1) && !string.IsNullOrEmpty(adresse2))
                     {
                         adresse1 = adresse2;
-                        adresse2 = address.part3?.ToString() ?? "";
+                        adresse2 = address.part3 ?? "";
                     }
 
                     if (!string.IsNullOrEmpty(adresse1))
@@ -571,12 +571,12 @@ namespace ImportPropals
                     if (!string.IsNullOrEmpty(adresse2))
                         newClient.Adresse.Complement = adresse2.Length > 150 ? adresse2.Substring(0, 150) : adresse2; // Adresse2
 
-                    if (!string.IsNullOrEmpty(address.zip?.ToString()))
-                        newClient.Adresse.CodePostal = address.zip.ToString();
-                    if (!string.IsNullOrEmpty(address.town?.ToString()))
-                        newClient.Adresse.Ville = address.town.ToString().Length > 150 ? address.town.ToString().Substring(0, 150) : address.town.ToString();
-                    if (!string.IsNullOrEmpty(address.countrycode?.ToString()))
-                        newClient.Adresse.Pays = address.countrycode.ToString();
+                    if (!string.IsNullOrEmpty(address.zip))
+                        newClient.Adresse.CodePostal = address.zip;
+                    if (!string.IsNullOrEmpty(address.town))
+                        newClient.Adresse.Ville = address.town.Length > 150 ? address.town.Substring(0, 150) : address.town;
+                    if (!string.IsNullOrEmpty(address.countrycode))
+                        newClient.Adresse.Pays = address.countrycode;
                 }
 
                 // Set collaborator if available
@@ -680,9 +680,8 @@ namespace ImportPropals
                 // written again after the lines.
                 importedDevis.Write();
                 Log("SUCCESS", $"Estimate header saved as: {importedDevis.DO_Piece}");
-                List<dynamic> productsList = ((IEnumerable<dynamic>)estimate.products).ToList();
                 int validProducts = 0;
-                foreach (dynamic product in productsList)
+                foreach (dynamic product in estimate.products)
                 {
                     // Rows are filtered to type "item" again here, as well as during parsing.
                     if (product.type != "item")
@@ -818,10 +817,9 @@ public static string GetInitials(string fullName)
     // Throws on null. The caller always passes a non-null value because it substitutes a default
     // name.
     string[] parts = fullName.Split(new[] { ' ', '-' }, StringSplitOptions.RemoveEmptyEntries);
-    string initials = parts.Where(part => part.Length > 0)
+    return parts.Where(part => part.Length > 0)
                           .Select(part => part[0].ToString().ToUpper())
                           .Aggregate(string.Empty, (a, b) => a + b);
-    return initials;
 }
 
 
